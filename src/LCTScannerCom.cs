@@ -1102,9 +1102,9 @@ namespace BriraRia.Correct.LCTScannerCommunicate
             pack.DataLength = modlueNum * 64;
             pack.PackSN = "Read1200000F";
             pack.PortAddr = mrvInfo.PortIndex;
-            // The single-block read starts at offset 0x0F inside the buffer, not at its base as
-            // ReadModuleID does. It reads exactly one 64-byte block.
-            pack.RegisterAddr = 0x12000000 + 0x0F;
+            // The single-block read starts at the buffer's base, as ReadModuleID does. It reads
+            // exactly one 64-byte block.
+            pack.RegisterAddr = 0x12000000;
 
             pack.RequestType = RequestType.ReadRegister;
             pack.ScanAddr = mrvNum;

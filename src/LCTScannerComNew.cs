@@ -202,11 +202,11 @@ namespace BriraRia.Correct.LCTScannerCommunicate
             uScanAddr = mrvInfo.ConnectIndex;
             lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
             lctCorrection.SendPassthroughDataEvent += new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
-            // One 256-byte buffer is reused for every module, and GetByteFromID fills it on each
-            // pass.
-            byte[] data = new byte[MODULEIDLENGTH];
             for (int i = 0; i < flashCount; i++)
             {
+                // Each module gets a new zeroed buffer, so a shorter ID keeps none of the last one's
+                // bytes.
+                byte[] data = new byte[MODULEIDLENGTH];
                 _bCommunicateOK = false;
                 manualResetEvent.Reset();
 
