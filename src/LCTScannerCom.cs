@@ -90,9 +90,8 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                 pack.PortAddr = mrvInfoList[i].PortIndex;
                 pack.RegisterAddr = 0x0200019A;
                 pack.RequestType = RequestType.ReadRegister;
-                // The loop index is used as the scan address, so the list order must match the
-                // cards' scan addresses starting from 0.
-                pack.ScanAddr = (ushort)i;
+                // Each card is addressed by its connect index.
+                pack.ScanAddr = mrvInfoList[i].ConnectIndex;
                 // The handler compares the reply's ScanAddr with this field. It must be set before
                 // the send so that a fast reply can match.
                 uScanAddr = pack.ScanAddr;
@@ -1303,8 +1302,6 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                 return LCTScannerComErr.ParaError;
             }
 
-            lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
-            lctCorrection.SendPassthroughDataEvent += new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
             // As in the other methods, the scan address and packSN are set before the send, so
             // that the reply can be matched.
             uScanAddr = mrvNum;
@@ -1338,6 +1335,9 @@ namespace BriraRia.Correct.LCTScannerCommunicate
             // This replaces the static timeOut shared by every instance. Later waits in the other
             // methods also use the value read from the file instead of 5000.
             timeOut = Int32.Parse(timeOutLines);
+            // The handler is attached only after the file was read, so a throw above leaves none.
+            lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
+            lctCorrection.SendPassthroughDataEvent += new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
             ErrMessageWrite.OutputErrorString("SendBlueCoeffToReceiveCard Start:");
 
             // The pack timeout and the local wait both use the value from the file.
@@ -1367,8 +1367,9 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                     return LCTScannerComErr.TimeOut;
                 }
             }
-            // The send handler stays attached after this path. The next method that attaches it
-            // removes it first, so it is never subscribed twice.
+            // The send handler is removed on this path too, so later replies no longer reach this
+            // instance.
+            lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
             return LCTScannerComErr.Success;
         }
     }

@@ -109,9 +109,9 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                 writeDataPack.PortAddr = mrvInfoList[i].PortIndex;
                 writeDataPack.RegisterAddr = 33554897U;
                 writeDataPack.RequestType = RequestType.ReadData;
-                // The loop index is used as the scan address. The handler matches on the same
+                // Each board is addressed by its connect index. The handler matches on the same
                 // value, so the reply has to carry it back unchanged.
-                writeDataPack.ScanAddr = (UInt16)i;
+                writeDataPack.ScanAddr = mrvInfoList[i].ConnectIndex;
                 uScanAddr = writeDataPack.ScanAddr;
                 writeDataPack.SenderIndex = mrvInfoList[i].SenderIndex;//Sender序号
                 packSN = writeDataPack.PackSN;
@@ -408,13 +408,9 @@ namespace BriraRia.Correct.LCTScannerCommunicate
             packSN = sendPack.PackSN;
             sendPack.TimeOut = 5000;
 
-            // The buffer is sized in advance because the read handler copies data only when the
-            // reply length equals this length.
-            if (_ReadOKByte == null || _ReadOKByte.Length != sendPack.DataLength)
-            {
-                _ReadOKByte = null;
-                _ReadOKByte = new byte[sendPack.DataLength];
-            }
+            // A new buffer is made for every read because the read handler copies data only when
+            // the reply length equals this length, so nothing of an earlier read is left in it.
+            _ReadOKByte = new byte[sendPack.DataLength];
 
             err = lctCorrection.LCT3_ReadPassthroughData(sendPack);
             if (err != 0L)

@@ -27,7 +27,7 @@ namespace LCTScannerCommunicate.Tests
         [Fact]
         public void GetScanBoardSupportMoudleID_IsTrueWhenTheCardReads0x55()
         {
-            controller.AddCard(1, 2, 0).Write(0x020001D1, new byte[] { 0x55 });
+            card.Write(0x020001D1, new byte[] { 0x55 });
             bool isSupport;
 
             Assert.Equal(LCTScannerComErr.Success, scannerCom.GetScanBoardSupportMoudleID(controller, COM, new List<MrvInfo> { mrvInfo }, out isSupport));
@@ -44,6 +44,11 @@ namespace LCTScannerCommunicate.Tests
             card.Write(0x16000000, new byte[768]);
             Assert.Equal(LCTScannerComErr.Success, scannerCom.ReadModuleID(controller, COM, mrvInfo, topology, out read));
             Assert.Equal(ids, read);
+
+            // A reply of another length leaves nothing of the last read behind.
+            controller.ReadPassthroughDataEvent += (sender, e) => e.DataLength = 1;
+            Assert.Equal(LCTScannerComErr.Success, scannerCom.ReadModuleID(controller, COM, mrvInfo, topology, out read));
+            Assert.Equal(new List<string> { "", "", "" }, read);
         }
 
         [Fact]

@@ -33,10 +33,10 @@ namespace LCTScannerCommunicate.Tests
         [Fact]
         public void GetScanBoardSupportMoudleID_IsTrueOnlyWhenEveryCardReads5()
         {
-            ScanCard second = controller.AddCard(0, 0, 1);
+            ScanCard second = controller.AddCard(0, 0, 2);
             card.Write(0x0200019A, new byte[] { 5 });
             second.Write(0x0200019A, new byte[] { 5 });
-            List<MrvInfo> cards = new List<MrvInfo> { new MrvInfo(), new MrvInfo() };
+            List<MrvInfo> cards = new List<MrvInfo> { new MrvInfo(), new MrvInfo { ConnectIndex = 2 } };
             bool isSupport;
 
             Assert.Equal(LCTScannerComErr.Success, scannerCom.GetScanBoardSupportMoudleID(controller, COM, cards, out isSupport));
