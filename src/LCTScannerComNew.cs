@@ -326,7 +326,6 @@ namespace BriraRia.Correct.LCTScannerCommunicate
         public LCTScannerComErr ReadModuleID(ICorrection lctCorrection, string COM, MrvInfo mrvInfo, FlashTopology flashTopology, out List<string> idList)
         {
             // The list is never null when the method returns, but it is filled only on Success.
-            idList = null;
             idList = new List<string>();
             lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
             lctCorrection.SendPassthroughDataEvent += new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
@@ -388,8 +387,6 @@ namespace BriraRia.Correct.LCTScannerCommunicate
 
             lctCorrection.ReadPassthroughDataEvent -= new PassthroughDataEventHandler(OnReadPassthroughDataEvent);
             lctCorrection.ReadPassthroughDataEvent += new PassthroughDataEventHandler(OnReadPassthroughDataEvent);
-            _bCommunicateOK = false;
-
             _bCommunicateOK = false;
             manualResetEvent.Reset();
 
@@ -516,7 +513,6 @@ namespace BriraRia.Correct.LCTScannerCommunicate
             // 256-byte array through the ref parameter.
             if (data == null || data.Length != MODULEIDLENGTH)
             {
-                data = null;
                 data = new byte[MODULEIDLENGTH];
             }
             byte[] temp = Encoding.UTF8.GetBytes(id);
@@ -556,8 +552,8 @@ namespace BriraRia.Correct.LCTScannerCommunicate
             UInt16 check = GetCheck(res);
             data[res.Length] = (byte)check;
             data[res.Length + 1] = (byte)(check >> 8);
-            data[res.Length + 2] = (byte)0x5A;
-            data[res.Length + 3] = (byte)0xA5;
+            data[res.Length + 2] = 0x5A;
+            data[res.Length + 3] = 0xA5;
             return data;
 
         }
@@ -593,7 +589,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
             UInt16 check = (UInt16)(data[temp.Length] + (data[temp.Length + 1] << 8));
             if (check == GetCheck(temp))
             {
-                if (data[temp.Length + 2] == (byte)0x5A && data[temp.Length + 3] == (byte)0xA5)
+                if (data[temp.Length + 2] == 0x5A && data[temp.Length + 3] == 0xA5)
                 {
                     return true;
                 }
