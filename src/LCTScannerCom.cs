@@ -40,7 +40,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
         /// Data from the last successful register read. After a failed read it is replaced by a
         /// one-byte array.
         /// </summary>
-        private byte[] _bReadOK = null;
+        private byte[] _ReadOKByte = null;
         /// <summary>
         /// Milliseconds to wait for each reply. The field is static, so WriteBlueCoeffToReceiveCard
         /// changes it for every instance.
@@ -575,7 +575,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
 
             //读取Flash状态
             int nLooptime = 10;
-            bool isReadError = false;
+            bool isReadDone = false;
             // nLooptime counts down from 10, so at most 10 status reads are made.
             while (nLooptime > 0)
             {
@@ -616,24 +616,24 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                         }
                         else
                         {
-                            // After a successful reply _bReadOK holds e.Data. Only its first byte
-                            // is inspected.
-                            if (_bReadOK != null)
+                            // After a successful reply _ReadOKByte holds e.Data. Only its first
+                            // byte is inspected.
+                            if (_ReadOKByte != null)
                             {
                                 // ToString on a byte gives its decimal text, so this matches a
                                 // first byte equal to 91. That reply ends polling and lets the
                                 // block read go ahead.
-                                if (_bReadOK[0].ToString() == "91")
+                                if (_ReadOKByte[0].ToString() == "91")
                                 {
-                                    isReadError = true;
+                                    isReadDone = true;
                                     break;
                                 }
 
-                                // A first byte of 171 also ends polling, but isReadError stays
+                                // A first byte of 171 also ends polling, but isReadDone stays
                                 // false, so the method returns NetError below.
-                                if (_bReadOK[0].ToString() == "171")
+                                if (_ReadOKByte[0].ToString() == "171")
                                 {
-                                    isReadError = false;
+                                    isReadDone = false;
                                     break;
                                 }
                             }
@@ -656,7 +656,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
 
             // Only a status of 91 reaches the block read. A status of 171, or 10 polls with
             // neither value, returns NetError.
-            if (!isReadError)
+            if (!isReadDone)
             {
                 lctCorrection.ReadPassthroughDataEvent -= new PassthroughDataEventHandler(OnReadPassthroughDataEvent);
                 lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
@@ -708,16 +708,16 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                     {
                         // A reply whose length differs from the requested block count is rejected
                         // and IDs stays null.
-                        if (_bReadOK.Length != modlueNum * 64)
+                        if (_ReadOKByte.Length != modlueNum * 64)
                         {
                             lctCorrection.ReadPassthroughDataEvent -= new PassthroughDataEventHandler(OnReadPassthroughDataEvent);
                             lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
                             return LCTScannerComErr.NetError;
                         }
                         // The bytes are copied so that the result does not share the array held in
-                        // _bReadOK, which the next read replaces.
-                        IDs = new byte[_bReadOK.Length];
-                        _bReadOK.CopyTo(IDs, 0);
+                        // _ReadOKByte, which the next read replaces.
+                        IDs = new byte[_ReadOKByte.Length];
+                        _ReadOKByte.CopyTo(IDs, 0);
                     }
                 }
                 else
@@ -1017,7 +1017,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
 
             //读取Flash状态
             int nLooptime = 10;
-            bool isReadError = false;
+            bool isReadDone = false;
             while (nLooptime > 0)
             {
                 nLooptime--;
@@ -1057,17 +1057,17 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                         }
                         else
                         {
-                            if (_bReadOK != null)
+                            if (_ReadOKByte != null)
                             {
-                                if (_bReadOK[0].ToString() == "91")
+                                if (_ReadOKByte[0].ToString() == "91")
                                 {
-                                    isReadError = true;
+                                    isReadDone = true;
                                     break;
                                 }
 
-                                if (_bReadOK[0].ToString() == "171")
+                                if (_ReadOKByte[0].ToString() == "171")
                                 {
-                                    isReadError = false;
+                                    isReadDone = false;
                                     break;
                                 }
                             }
@@ -1085,7 +1085,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                 Thread.Sleep(100);
             }
 
-            if (!isReadError)
+            if (!isReadDone)
             {
                 lctCorrection.ReadPassthroughDataEvent -= new PassthroughDataEventHandler(OnReadPassthroughDataEvent);
                 lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
@@ -1133,14 +1133,14 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                     else
                     {
                         // modlueNum is fixed at 1 here, so the reply must be exactly 64 bytes.
-                        if (_bReadOK.Length != modlueNum * 64)
+                        if (_ReadOKByte.Length != modlueNum * 64)
                         {
                             lctCorrection.ReadPassthroughDataEvent -= new PassthroughDataEventHandler(OnReadPassthroughDataEvent);
                             lctCorrection.SendPassthroughDataEvent -= new PassthroughDataEventHandler(OnSendPassthroughDataEvent);
                             return LCTScannerComErr.NetError;
                         }
-                        IDs = new byte[_bReadOK.Length];
-                        _bReadOK.CopyTo(IDs, 0);
+                        IDs = new byte[_ReadOKByte.Length];
+                        _ReadOKByte.CopyTo(IDs, 0);
                     }
                 }
                 else
@@ -1232,7 +1232,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
 
         /// <summary>
         /// Handles completions of register reads. On success it stores the returned bytes in
-        /// _bReadOK for the caller to inspect after the wait returns. On failure, Read19B and
+        /// _ReadOKByte for the caller to inspect after the wait returns. On failure, Read19B and
         /// Read1200000F leave a one-byte zero array, so a later length check against 64-byte blocks
         /// cannot pass.
         /// </summary>
@@ -1257,13 +1257,13 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                 if (e.PassthroughRequestResult == PassthroughRequestResult.DataAccessedOK)
                 {
                     _bCommunicateOK = true;
-                    _bReadOK = e.Data;
+                    _ReadOKByte = e.Data;
                 }
                 else
                 {
                     // A one-byte zero array is left after a failed status read, so a later check
                     // of the first byte finds neither 91 nor 171.
-                    _bReadOK = new byte[1];
+                    _ReadOKByte = new byte[1];
                 }
                 manualResetEvent.Set();
             }
@@ -1273,12 +1273,12 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                 if (e.PassthroughRequestResult == PassthroughRequestResult.DataAccessedOK)
                 {
                     _bCommunicateOK = true;
-                    _bReadOK = e.Data;
+                    _ReadOKByte = e.Data;
                 }
                 else
                 {
                     // A one-byte array here makes the 64-byte length check in the caller fail.
-                    _bReadOK = new byte[1];
+                    _ReadOKByte = new byte[1];
                 }
                 manualResetEvent.Set();
             }
