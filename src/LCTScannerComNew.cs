@@ -102,22 +102,22 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                 _bCommunicateOK = false;
                 manualResetEvent.Reset(); //令线程堵塞起来，复位手动
 
-                PassthroughPack writeDataPack = new PassthroughPack();
-                writeDataPack.ComPort = COM;//"COMX" 透传串口
-                writeDataPack.DataLength = 1;
-                writeDataPack.PackSN = "ReadSupportMoudleID";
-                writeDataPack.PortAddr = mrvInfoList[i].PortIndex;
-                writeDataPack.RegisterAddr = 33554897U;
-                writeDataPack.RequestType = RequestType.ReadData;
+                PassthroughPack readDataPack = new PassthroughPack();
+                readDataPack.ComPort = COM;//"COMX" 透传串口
+                readDataPack.DataLength = 1;
+                readDataPack.PackSN = "ReadSupportMoudleID";
+                readDataPack.PortAddr = mrvInfoList[i].PortIndex;
+                readDataPack.RegisterAddr = 33554897U;
+                readDataPack.RequestType = RequestType.ReadData;
                 // Each board is addressed by its connect index. The handler matches on the same
                 // value, so the reply has to carry it back unchanged.
-                writeDataPack.ScanAddr = mrvInfoList[i].ConnectIndex;
-                uScanAddr = writeDataPack.ScanAddr;
-                writeDataPack.SenderIndex = mrvInfoList[i].SenderIndex;//Sender序号
-                packSN = writeDataPack.PackSN;
-                writeDataPack.TimeOut = 5000;//透传时间
+                readDataPack.ScanAddr = mrvInfoList[i].ConnectIndex;
+                uScanAddr = readDataPack.ScanAddr;
+                readDataPack.SenderIndex = mrvInfoList[i].SenderIndex;//Sender序号
+                packSN = readDataPack.PackSN;
+                readDataPack.TimeOut = 5000;//透传时间
 
-                long err = lctCorrection.LCT3_ReadPassthroughData(writeDataPack);
+                long err = lctCorrection.LCT3_ReadPassthroughData(readDataPack);
                 if (err != 0L)
                 {
                     ErrMessageWrite.OutputErrorString("LCT3_SendPassthroughData returns error,code: " + err.ToString());
@@ -440,7 +440,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
                     }
                     // An ID whose checksum or marker does not match is added as an empty string,
                     // so the list still has one entry for each flash.
-                    idList.Add(GetIDFormByte(moudleIDByte));
+                    idList.Add(GetIDFromByte(moudleIDByte));
                 }
             }
             else
@@ -461,10 +461,10 @@ namespace BriraRia.Correct.LCTScannerCommunicate
         /// <param name="e"></param>
         private void OnSendPassthroughDataEvent(object sender, PassthroughPackEventArgs e)
         {
-            PassthroughPack temp = e as PassthroughPack;
+            PassthroughPack reply = e as PassthroughPack;
             // Replies for other packets or other boards are ignored, but the event is still set,
             // so the waiter wakes up and reports failure instead of timing out.
-            if (temp.PackSN == packSN && temp.ScanAddr == uScanAddr && temp.PassthroughRequestResult == PassthroughRequestResult.PassthroughOk)
+            if (reply.PackSN == packSN && reply.ScanAddr == uScanAddr && reply.PassthroughRequestResult == PassthroughRequestResult.PassthroughOk)
             {
                 _bCommunicateOK = true;
             }
@@ -478,23 +478,23 @@ namespace BriraRia.Correct.LCTScannerCommunicate
         /// <param name="e"></param>
         private void OnReadPassthroughDataEvent(object sender, PassthroughPackEventArgs e)
         {
-            PassthroughPack temp = e as PassthroughPack;
-            if (temp.PackSN == packSN && temp.ScanAddr == uScanAddr && temp.PassthroughRequestResult == PassthroughRequestResult.PassthroughOk)
+            PassthroughPack reply = e as PassthroughPack;
+            if (reply.PackSN == packSN && reply.ScanAddr == uScanAddr && reply.PassthroughRequestResult == PassthroughRequestResult.PassthroughOk)
             {
                 // For the support query, the board supports module IDs only if the first returned
                 // byte is 0x55.
                 if (packSN.Contains("ReadSupportMoudleID"))
                 {
-                    if (temp.Data[0] == 0x55)
+                    if (reply.Data[0] == 0x55)
                     {
                         _bCommunicateOK = true;
                     }
                 }
                 else
                 {
-                    if (temp.DataLength == _ReadOKByte.Length)
+                    if (reply.DataLength == _ReadOKByte.Length)
                     {
-                        _ReadOKByte = temp.Data;
+                        _ReadOKByte = reply.Data;
                     }
                     _bCommunicateOK = true;
                 }
@@ -528,7 +528,7 @@ namespace BriraRia.Correct.LCTScannerCommunicate
         /// </summary>
         /// <param name="data"></param>
         /// <returns></returns>
-        private string GetIDFormByte(byte[] data)
+        private string GetIDFromByte(byte[] data)
         {
             if (!IsCheckOk(data))
                 return "";
