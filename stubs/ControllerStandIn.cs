@@ -1,6 +1,6 @@
-// Stand-in for the controller and the scanning cards behind it, so that the library's jobs run
+// Stand-in for the controller and the scanning cards behind it, so that the library's calls run
 // without the hardware. It is not the real firmware: it keeps each card's memory and acts on the
-// flash commands that the library sends, so that what a job writes can be read back.
+// flash commands that the library sends, so that what a call writes can be read back.
 using System;
 using System.Collections.Generic;
 using System.Threading;
